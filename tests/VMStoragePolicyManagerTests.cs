@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel.Description;
 using Microsoft.Win32;
 using VCB_COM_4_0;
@@ -10,6 +12,29 @@ using Xunit;
 public class VMStoragePolicyManagerTests
 {
     const string ParametersKey = @"SOFTWARE\EvbeRex\CA PellaRa Backup\ClientAgent\Parameters";
+
+    static readonly string StandInUrl = StartStandIn();
+
+    static string StartStandIn()
+    {
+        string prefix = "http://127.0.0.1:" + FreePort() + "/";
+        new PbmServer.PbmServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "profiles.txt"));
+        return prefix + "sdk";
+    }
+
+    static int FreePort()
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    static Cookie Session(string value)
+    {
+        return new Cookie("vcSessionCookie", value, "/", "127.0.0.1");
+    }
 
     static void WithRegistryValue(string name, string value, Action action)
     {
@@ -66,5 +91,53 @@ public class VMStoragePolicyManagerTests
         Assert.Contains(":backup started", log);
         Assert.DoesNotContain("no LOG folder yet", log);
         Directory.Delete(baseDirectory, true);
+    }
+
+    [Fact]
+    public void Connect_ThenProfiles_GivesRequirementNamesAndIds()
+    {
+        VMStoragePolicyManager manager = new VMStoragePolicyManager();
+        Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+        ArrayList names = new ArrayList { "existing" };
+        Assert.Equal(0, manager.GetAssociatedProfiles(names));
+        Assert.Equal(new object[] { "existing", "Gold", "Silver" }, names.ToArray());
+        Assert.Equal("a1f0c2d4-0002", manager.GetAssociatedProfile("Silver"));
+        Assert.Equal("", manager.GetAssociatedProfile("Bronze"));
+
+        // Asked first, GetAssociatedProfile fills the cache with profiles of every category.
+        VMStoragePolicyManager other = new VMStoragePolicyManager();
+        Assert.True(other.ConnectToPBMS(StandInUrl, Session("session-2")));
+        Assert.Equal("b7e3d9aa-0003", other.GetAssociatedProfile("Datastore Tags"));
+    }
+
+    [Fact]
+    public void Reconnect_FailsWhileConnected_AndWorksAfterDisconnect()
+    {
+        VMStoragePolicyManager manager = new VMStoragePolicyManager();
+        manager.DisconnectToPBMS();
+        Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+        manager.DisconnectToPBMS();
+        Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+        Assert.False(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+        Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+    }
+
+    [Fact]
+    public void Connect_FailsOnDeadPortEmptyCookieOrBadTimeout()
+    {
+        VMStoragePolicyManager manager = new VMStoragePolicyManager();
+        Assert.False(manager.ConnectToPBMS("http://127.0.0.1:" + FreePort() + "/sdk", Session("session-1")));
+        Assert.False(manager.ConnectToPBMS(StandInUrl, Session("")));
+        WithRegistryValue("SPBMTimeout", "ten", () => Assert.False(manager.ConnectToPBMS(StandInUrl, Session("session-1"))));
+    }
+
+    [Fact]
+    public void Profiles_BeforeConnect_GiveNullAndLeaveListAlone()
+    {
+        VMStoragePolicyManager manager = new VMStoragePolicyManager();
+        Assert.Null(manager.GetAssociatedProfile("Gold"));
+        ArrayList names = new ArrayList { "existing" };
+        Assert.Equal(0, manager.GetAssociatedProfiles(names));
+        Assert.Equal(new object[] { "existing" }, names.ToArray());
     }
 }
