@@ -19,6 +19,8 @@ namespace VCB_COM_4_0
         protected ManagedObjectReference pbmSvcInstRef = null;
         public PbmProfileId[]   pbmProfileIds = null;
         public PbmProfile[] pbmProfiles = null;
+        // Category the cached profiles were queried with: null for every category.
+        protected string pbmProfilesCategory = null;
 
         protected string spbmUrl;
 
@@ -181,11 +183,13 @@ namespace VCB_COM_4_0
             if(pbmService != null)
             {
                 // Clearing the instance reference here matches the failure path in ConnectToPBMS;
-                // the cached profile lists are left as they are.
+                // the cached profile lists are cleared too, so the next server's are read afresh.
                 pbmService.Dispose();
                 pbmService = null;
                 pbmServiceContent = null;
                 pbmSvcInstRef = null;
+                pbmProfileIds = null;
+                pbmProfiles = null;
                 return;
             }
         }
@@ -199,8 +203,9 @@ namespace VCB_COM_4_0
                 string ret = "";
 
                 // Profiles are fetched once and cached in the public fields; later calls reuse
-                // them even after a reconnect, until both fields are set back to null.
-                if(pbmProfileIds == null || pbmProfiles == null)
+                // them until a disconnect, until both fields are set back to null, or until
+                // GetAssociatedProfiles fills them with REQUIREMENT profiles only.
+                if(pbmProfileIds == null || pbmProfiles == null || pbmProfilesCategory != null)
                 {
                     ManagedObjectReference pmRef = pbmServiceContent.profileManager;
 
@@ -215,14 +220,15 @@ namespace VCB_COM_4_0
                     profileResourceType.resourceType = resourceType;
 
                     // A null category asks for storage profiles of every category, while
-                    // GetAssociatedProfiles asks only for REQUIREMENT ones. Whichever method runs
-                    // first fills the shared cache, so the other sees that same set.
+                    // GetAssociatedProfiles asks only for REQUIREMENT ones. The shared cache keeps
+                    // the category it was filled with, so each method refills it for its own set.
                     pbmProfileIds = pbmService.PbmQueryProfile(pmRef, profileResourceType, null);
 
                     if(pbmProfileIds != null && pbmProfileIds.Length != 0)    
                     {
                         pbmProfiles = pbmService.PbmRetrieveContent(pmRef, pbmProfileIds);
                     }
+                    pbmProfilesCategory = null;
                 }
             
                 if(pbmProfiles != null && pbmProfiles.Length != 0 && pbmProfileIds != null && pbmProfileIds.Length != 0)
@@ -258,7 +264,7 @@ namespace VCB_COM_4_0
         {
             try
             {
-                if (pbmProfileIds == null || pbmProfiles == null)
+                if (pbmProfileIds == null || pbmProfiles == null || pbmProfilesCategory != PbmProfileCategoryEnum.REQUIREMENT.ToString())
                 {
                     ManagedObjectReference pmRef = pbmServiceContent.profileManager;
 
@@ -279,6 +285,7 @@ namespace VCB_COM_4_0
                     {
                         pbmProfiles = pbmService.PbmRetrieveContent(pmRef, pbmProfileIds);
                     }
+                    pbmProfilesCategory = categoryEnum;
                 }
 
                 if (pbmProfiles != null && pbmProfiles.Length != 0 && pbmProfileIds != null && pbmProfileIds.Length != 0)

@@ -13,12 +13,12 @@ public class VMStoragePolicyManagerTests
 {
     const string ParametersKey = @"SOFTWARE\EvbeRex\CA PellaRa Backup\ClientAgent\Parameters";
 
-    static readonly string StandInUrl = StartStandIn();
+    static readonly string StandInUrl = StartStandIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "profiles.txt"));
 
-    static string StartStandIn()
+    static string StartStandIn(string profilesFile)
     {
         string prefix = "http://127.0.0.1:" + FreePort() + "/";
-        new PbmServer.PbmServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "profiles.txt"));
+        new PbmServer.PbmServer(prefix, profilesFile);
         return prefix + "sdk";
     }
 
@@ -102,12 +102,16 @@ public class VMStoragePolicyManagerTests
         Assert.Equal(0, manager.GetAssociatedProfiles(names));
         Assert.Equal(new object[] { "existing", "Gold", "Silver" }, names.ToArray());
         Assert.Equal("a1f0c2d4-0002", manager.GetAssociatedProfile("Silver"));
+        Assert.Equal("b7e3d9aa-0003", manager.GetAssociatedProfile("Datastore Tags"));
         Assert.Equal("", manager.GetAssociatedProfile("Bronze"));
 
-        // Asked first, GetAssociatedProfile fills the cache with profiles of every category.
+        // Asked first, GetAssociatedProfile's profiles of every category stay out of the REQUIREMENT list.
         VMStoragePolicyManager other = new VMStoragePolicyManager();
         Assert.True(other.ConnectToPBMS(StandInUrl, Session("session-2")));
         Assert.Equal("b7e3d9aa-0003", other.GetAssociatedProfile("Datastore Tags"));
+        ArrayList otherNames = new ArrayList();
+        other.GetAssociatedProfiles(otherNames);
+        Assert.Equal(new object[] { "Gold", "Silver" }, otherNames.ToArray());
     }
 
     [Fact]
@@ -116,6 +120,15 @@ public class VMStoragePolicyManagerTests
         VMStoragePolicyManager manager = new VMStoragePolicyManager();
         manager.DisconnectToPBMS();
         Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
+        Assert.Equal("a1f0c2d4-0001", manager.GetAssociatedProfile("Gold"));
+        manager.DisconnectToPBMS();
+
+        // Another server's profiles are read afresh after a disconnect.
+        string otherProfiles = Path.GetTempFileName();
+        File.WriteAllText(otherProfiles, "d9e8f7a6-0005, Gold, REQUIREMENT\n");
+        Assert.True(manager.ConnectToPBMS(StartStandIn(otherProfiles), Session("session-1")));
+        Assert.Equal("d9e8f7a6-0005", manager.GetAssociatedProfile("Gold"));
+        File.Delete(otherProfiles);
         manager.DisconnectToPBMS();
         Assert.True(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
         Assert.False(manager.ConnectToPBMS(StandInUrl, Session("session-1")));
