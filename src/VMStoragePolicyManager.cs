@@ -40,7 +40,7 @@ namespace VCB_COM_4_0
         }
        
 
-        protected ManagedObjectReference GetPbmSeriveInstanceReference()
+        protected ManagedObjectReference GetPbmServiceInstanceReference()
         {
 
             // The reference is built locally with fixed type and value and is never fetched from
@@ -123,7 +123,7 @@ namespace VCB_COM_4_0
 
                 if(pbmSvcInstRef == null)
                 {
-                    GetPbmSeriveInstanceReference();
+                    GetPbmServiceInstanceReference();
                 }
 
                 if(pbmSvcInstRef == null)
@@ -138,9 +138,9 @@ namespace VCB_COM_4_0
                     cookieJar.Add(myCookie);
                     pbmService.CookieContainer = cookieJar;
 
-                    vcSessionCookieCustomHeader ck = new vcSessionCookieCustomHeader();
-                    ck.cookie = myCookie.Value;
-                    pbmService.vcSessionHeader = ck;
+                    vcSessionCookieCustomHeader sessionHeader = new vcSessionCookieCustomHeader();
+                    sessionHeader.cookie = myCookie.Value;
+                    pbmService.vcSessionHeader = sessionHeader;
                     
 
                     // The session is carried twice, as a cookie in the container and as the
@@ -314,7 +314,7 @@ namespace VCB_COM_4_0
             // hardcode logfile
             // fetch mount base from registry
             string baseDirectory = "";
-            string sTmpLogFile = "";
+            string logFile = "";
             RegistryKey rk = Registry.LocalMachine;
             rk = rk.OpenSubKey(@"SOFTWARE\EvbeRex\CA PellaRa Backup\ClientAgent\Parameters");
             if (rk != null)
@@ -325,12 +325,12 @@ namespace VCB_COM_4_0
                 rk.Close();
             }
 
-            sTmpLogFile = baseDirectory + @"LOG\CA_VCBpopulateDB.log";
+            logFile = baseDirectory + @"LOG\CA_VCBpopulateDB.log";
             
             FileInfo fi;
             try
             {
-                fi = new FileInfo(sTmpLogFile);
+                fi = new FileInfo(logFile);
             }
             catch (Exception)
             {
@@ -339,7 +339,7 @@ namespace VCB_COM_4_0
             {
                 // Write errors, such as a missing LOG folder, are swallowed so logging never
                 // throws into the caller.
-                using (StreamWriter w = File.AppendText(sTmpLogFile))
+                using (StreamWriter w = File.AppendText(logFile))
                 {
                     w.WriteLine("{0} {1} :{2}", DateTime.Now.ToLongTimeString(), DateTime.Now.ToLongDateString(), logMessage);
                 }
