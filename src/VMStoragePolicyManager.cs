@@ -47,10 +47,9 @@ namespace VCB_COM_4_0
             // the server, so it is never null on return.
             if(pbmSvcInstRef == null)
             {
-                ManagedObjectReference tmp = new ManagedObjectReference();
-                tmp.type = "PbmServiceInstance";
-                tmp.Value = "ServiceInstance";
-                pbmSvcInstRef = tmp;
+                pbmSvcInstRef = new ManagedObjectReference();
+                pbmSvcInstRef.type = "PbmServiceInstance";
+                pbmSvcInstRef.Value = "ServiceInstance";
             }
                 
             
@@ -214,10 +213,8 @@ namespace VCB_COM_4_0
                         throw new Exception("GetAssociatedProfile:: failed to get profileManager.");
                     }
 
-                    string resourceType = "STORAGE";
-
                     PbmProfileResourceType profileResourceType = new PbmProfileResourceType();
-                    profileResourceType.resourceType = resourceType;
+                    profileResourceType.resourceType = "STORAGE";
 
                     // A null category asks for storage profiles of every category, while
                     // GetAssociatedProfiles asks only for REQUIREMENT ones. The shared cache keeps
@@ -275,8 +272,7 @@ namespace VCB_COM_4_0
 
                     PbmProfileResourceType profileResourceType = new PbmProfileResourceType();
                     string categoryEnum = PbmProfileCategoryEnum.REQUIREMENT.ToString();
-                    string resourceType = "STORAGE";
-                    profileResourceType.resourceType = resourceType;
+                    profileResourceType.resourceType = "STORAGE";
 
 
                     pbmProfileIds = pbmService.PbmQueryProfile(pmRef, profileResourceType, categoryEnum);
@@ -327,14 +323,6 @@ namespace VCB_COM_4_0
 
             logFile = baseDirectory + @"LOG\CA_VCBpopulateDB.log";
             
-            FileInfo fi;
-            try
-            {
-                fi = new FileInfo(logFile);
-            }
-            catch (Exception)
-            {
-            }
             try
             {
                 // Write errors, such as a missing LOG folder, are swallowed so logging never
